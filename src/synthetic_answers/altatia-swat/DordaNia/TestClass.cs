@@ -151,7 +151,7 @@ internal class TestClass
         #region saveRCH_by_reach
         // by each reach
         string dirPath = Path.GetDirectoryName(strPathRch);
-        string dirOut = dirPath + "\\out_" + DateTime.Now.ToString("yyMMdd_HHmmss");
+        string dirOut = Path.Combine(dirPath, "out_" + DateTime.Now.ToString("yyMMdd_HHmmss"));
         Directory.CreateDirectory(dirOut);
 
         StringBuilder strbReach = new StringBuilder("");
@@ -166,7 +166,7 @@ internal class TestClass
                 strbReach.AppendLine(eachRow.FLOW_OUTcms.ToString());
             }
 
-            string pathFileOut = string.Format("{0}\\{1}.csv", dirOut, intRCH);
+            string pathFileOut = Path.Combine(dirOut, string.Format("{0}.csv", intRCH));
             File.WriteAllText(pathFileOut, strbReach.ToString());
 
             Console.Write("Generating .. " + System.IO.Path.GetFileNameWithoutExtension(pathFileOut));
@@ -204,7 +204,7 @@ internal class TestClass
             strbReach.Append(eachRow.FLOW_OUTcms);
         }
 
-        string pathFileOut_all = string.Format("{0}\\{1}.csv", dirOut, "all");
+        string pathFileOut_all = Path.Combine(dirOut, "all.csv");
         File.WriteAllText(pathFileOut_all, strHeaderReach + strbReach.ToString());
 
         Console.WriteLine(DateTime.Now.ToString() + " " + System.IO.Path.GetFileNameWithoutExtension(pathFileOut_all));
@@ -325,7 +325,7 @@ internal class TestClass
                 strValueNOR = strValueNOR + strOneLine + System.Environment.NewLine;      // use NewLine , we need OS independent filess
             }
 
-            string pathFileOutNor = string.Format("{0}\\FlowDuration_{1}.csv", dirOut, intRCH);
+            string pathFileOutNor = Path.Combine(dirOut, string.Format("FlowDuration_{0}.csv", intRCH));
 
             File.WriteAllText(pathFileOutNor, strHeader + System.Environment.NewLine + strValueNOR);
         }
@@ -341,7 +341,7 @@ internal class TestClass
                 strValue = strValue + intYY.ToString() + "," + arrValueFlow[intYY, intRCH, 1].ToString() + System.Environment.NewLine;
             }
 
-            string pathFileOut = string.Format("{0}\\Max_step1_{1}.csv", dirOut, intRCH);
+            string pathFileOut = Path.Combine(dirOut, string.Format("Max_step1_{0}.csv", intRCH));
             File.WriteAllText(pathFileOut, strValue);
 
         }
@@ -359,7 +359,7 @@ internal class TestClass
             strValueMax = strValueMax + Environment.NewLine;     // use NewLine , we need OS independent filess
         }
 
-        string pathFileOutMax = string.Format("{0}\\Max_step1.csv", dirOut);
+        string pathFileOutMax = Path.Combine(dirOut, "Max_step1.csv");
 
         File.WriteAllText(pathFileOutMax, strHeaderReach + Environment.NewLine + strValueMax);
 
@@ -377,7 +377,7 @@ internal class TestClass
                 strValue = strValue + Environment.NewLine;
             }
 
-            string pathFileOutSpecial = string.Format("{0}\\Max_step2_{1}.csv", dirOut, intRCH);
+            string pathFileOutSpecial = Path.Combine(dirOut, string.Format("Max_step2_{0}.csv", intRCH));
             File.WriteAllText(pathFileOutSpecial, strValue);
         }
         #endregion save_in_analysis
@@ -394,10 +394,10 @@ internal class TestClass
             strResultValue = strResultValue + strOneLine + System.Environment.NewLine;      // use NewLine , we need OS independent filess
         }
 
-        string pathFileOut_Max = string.Format("{0}\\Max_step3.csv", dirOut);
+        string pathFileOut_Max = Path.Combine(dirOut, "Max_step3.csv");
         File.WriteAllText(pathFileOut_Max, strHeaderReach + System.Environment.NewLine + strResultValue);
 
-        string pathFileOutEquation = string.Format("{0}\\Max_step3_equation.csv", dirOut);
+        string pathFileOutEquation = Path.Combine(dirOut, "Max_step3_equation.csv");
         File.WriteAllText(pathFileOutEquation, strUserEquation);
 
         Console.WriteLine($"{DateTime.Now.ToString()} completed , {(DateTime.Now - startTime).TotalMinutes:F1} minutes collapsed");
