@@ -41,6 +41,7 @@ public class ProgramTests
         string nl = Environment.NewLine;
         Assert.Equal($",1,2,3{nl}2001,3,8,0.4{nl}2002,6,9,0{nl}", File.ReadAllText(Path.Combine(outDir, "Max_step1.csv")));
         Assert.Equal($",1,2,3{nl}2001,13.00,35.00,1.90{nl}2002,25.50,42.00,0.00{nl}", File.ReadAllText(Path.Combine(outDir, "Max_step3.csv")));
+        Directory.Delete(dir, true);
     }
 
     [Theory]
@@ -56,5 +57,6 @@ public class ProgramTests
         Assert.Contains(message, output);
         Assert.Equal(equation == null ? 1 : 0, code);
         Assert.Empty(Directory.GetDirectories(dir));
+        Directory.Delete(dir, true);
     }
 }
