@@ -3,6 +3,7 @@ using Microsoft.VisualBasic.FileIO;
 using NCalc;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -85,7 +86,7 @@ internal class TestClass
 
         Console.WriteLine(DateTime.Now.ToString());
 
-        TextFieldParser tfp_rch = new TextFieldParser(strPathRch);
+        using TextFieldParser tfp_rch = new TextFieldParser(strPathRch);
 
         tfp_rch.ReadLine();
         tfp_rch.ReadLine();
@@ -125,11 +126,11 @@ internal class TestClass
                     intYearBeginLastUpdate++;
                     rowYearbegin = new DateTime(intYearBeginLastUpdate, 1, 1);
                     Console.Write("reading .. " + intYearBeginLastUpdate.ToString());
-                    Console.CursorLeft = 0;
+                    if (!Console.IsOutputRedirected) Console.CursorLeft = 0;
                 }
 
                 DateTime cellDate = rowYearbegin.AddDays(intMyYear - 1);
-                double fMyFlowOut = double.Parse(currentRow[6], System.Globalization.NumberStyles.Float);
+                double fMyFlowOut = double.Parse(currentRow[6], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture);
 
                 cClassData oneData = new cClassData(intMyRCH, intYearBeginLastUpdate, intMyYear, cellDate.ToString("yyyy-MM-dd"), fMyFlowOut);
                 listAllData.Add(oneData);
@@ -163,14 +164,14 @@ internal class TestClass
             {
                 strbReach.Append(eachRow.DateString);
                 strbReach.Append(",");
-                strbReach.AppendLine(eachRow.FLOW_OUTcms.ToString());
+                strbReach.AppendLine(eachRow.FLOW_OUTcms.ToString(CultureInfo.InvariantCulture));
             }
 
             string pathFileOut = Path.Combine(dirOut, string.Format("{0}.csv", intRCH));
             File.WriteAllText(pathFileOut, strbReach.ToString());
 
             Console.Write("Generating .. " + System.IO.Path.GetFileNameWithoutExtension(pathFileOut));
-            Console.CursorLeft = 0;
+            if (!Console.IsOutputRedirected) Console.CursorLeft = 0;
         }
         Console.WriteLine("");
 
@@ -201,7 +202,7 @@ internal class TestClass
             }
 
             strbReach.Append(",");
-            strbReach.Append(eachRow.FLOW_OUTcms);
+            strbReach.Append(eachRow.FLOW_OUTcms.ToString(CultureInfo.InvariantCulture));
         }
 
         string pathFileOut_all = Path.Combine(dirOut, "all.csv");
@@ -223,7 +224,7 @@ internal class TestClass
             {
                 {
                     Console.Write($"{intRCH}");
-                    Console.CursorLeft = 0;
+                    if (!Console.IsOutputRedirected) Console.CursorLeft = 0;
                 }
 
                 #region NOR
@@ -262,14 +263,14 @@ internal class TestClass
                 #endregion MAX_DAY_STEP1
 
                 #region MAX_STEP2
+                string strPreDate = new DateTime(intYY, 1, 1).AddDays(intMaxValueDate - 2).ToString("yyyy-MM-dd");
                 var preInx = listAllData.Find(
-                    p => p.JulDate == intMaxValueDate - 1
+                    p => p.DateString == strPreDate
                         && p.RCH == intRCH
-                        && p.myYear == intYY
                     );
 
-                arrValueDate[intYY, intRCH, 0] = preInx.DateString;
-                arrValueFlow[intYY, intRCH, 0] = preInx.FLOW_OUTcms;
+                arrValueDate[intYY, intRCH, 0] = preInx?.DateString;
+                arrValueFlow[intYY, intRCH, 0] = preInx?.FLOW_OUTcms ?? 0;
 
                 var MaxInx = listAllData.Find(
                     p => p.JulDate == intMaxValueDate
@@ -280,14 +281,14 @@ internal class TestClass
                 arrValueDate[intYY, intRCH, 1] = MaxInx.DateString;
                 arrValueFlow[intYY, intRCH, 1] = MaxInx.FLOW_OUTcms;
 
+                string strNextDate = new DateTime(intYY, 1, 1).AddDays(intMaxValueDate).ToString("yyyy-MM-dd");
                 var nextInx = listAllData.Find(
-                    p => p.JulDate == intMaxValueDate + 1
+                    p => p.DateString == strNextDate
                         && p.RCH == intRCH
-                        && p.myYear == intYY
                     );
 
-                arrValueDate[intYY, intRCH, 2] = nextInx.DateString;
-                arrValueFlow[intYY, intRCH, 2] = nextInx.FLOW_OUTcms;
+                arrValueDate[intYY, intRCH, 2] = nextInx?.DateString;
+                arrValueFlow[intYY, intRCH, 2] = nextInx?.FLOW_OUTcms ?? 0;
 
                 #endregion MAX_STEP2
 
@@ -320,7 +321,7 @@ internal class TestClass
                     {
                         strHeader = strHeader + intYY.ToString() + ",";
                     }
-                    strOneLine = strOneLine + arrValueOrdered[intYY, intRCH, intRow].ToString() + ",";
+                    strOneLine = strOneLine + arrValueOrdered[intYY, intRCH, intRow].ToString(CultureInfo.InvariantCulture) + ",";
                 }
                 strValueNOR = strValueNOR + strOneLine + System.Environment.NewLine;      // use NewLine , we need OS independent filess
             }
@@ -338,7 +339,7 @@ internal class TestClass
 
             for (int intYY = intYearBeginFirst; intYY < intYearEnd + 1; intYY++)
             {
-                strValue = strValue + intYY.ToString() + "," + arrValueFlow[intYY, intRCH, 1].ToString() + System.Environment.NewLine;
+                strValue = strValue + intYY.ToString() + "," + arrValueFlow[intYY, intRCH, 1].ToString(CultureInfo.InvariantCulture) + System.Environment.NewLine;
             }
 
             string pathFileOut = Path.Combine(dirOut, string.Format("Max_step1_{0}.csv", intRCH));
@@ -354,7 +355,7 @@ internal class TestClass
 
             for (int intRCH = 1; intRCH < intlongest_rch + 1; intRCH++)
             {
-                strValueMax = strValueMax + "," + arrValueFlow[intYY, intRCH, 1].ToString();
+                strValueMax = strValueMax + "," + arrValueFlow[intYY, intRCH, 1].ToString(CultureInfo.InvariantCulture);
             }
             strValueMax = strValueMax + Environment.NewLine;     // use NewLine , we need OS independent filess
         }
@@ -372,7 +373,7 @@ internal class TestClass
             {
                 for (int inx = 0; inx < 3; inx++)
                 {
-                    strValue = strValue + arrValueDate[intYY, intRCH, inx] + "," + arrValueFlow[intYY, intRCH, inx].ToString() + System.Environment.NewLine;       // use NewLine , we need OS independent filess
+                    strValue = strValue + arrValueDate[intYY, intRCH, inx] + "," + arrValueFlow[intYY, intRCH, inx].ToString(CultureInfo.InvariantCulture) + System.Environment.NewLine;       // use NewLine , we need OS independent filess
                 }
                 strValue = strValue + Environment.NewLine;
             }
@@ -389,7 +390,7 @@ internal class TestClass
             string strOneLine = intYY.ToString();
             for (int intRCH = 1; intRCH < intlongest_rch + 1; intRCH++)
             {
-                strOneLine = strOneLine + "," + arrAnswer[intYY, intRCH].ToString("F2");
+                strOneLine = strOneLine + "," + arrAnswer[intYY, intRCH].ToString("F2", CultureInfo.InvariantCulture);
             }
             strResultValue = strResultValue + strOneLine + System.Environment.NewLine;      // use NewLine , we need OS independent filess
         }
@@ -406,15 +407,15 @@ internal class TestClass
     public static double MyEval(string strExp, double v0, double v1, double v2)
     {
         string strCalc = strExp;
-        strCalc = strCalc.Replace("v0", v0.ToString());
-        strCalc = strCalc.Replace("v1", v1.ToString());
-        strCalc = strCalc.Replace("v2", v2.ToString());
+        strCalc = strCalc.Replace("v0", v0.ToString(CultureInfo.InvariantCulture));
+        strCalc = strCalc.Replace("v1", v1.ToString(CultureInfo.InvariantCulture));
+        strCalc = strCalc.Replace("v2", v2.ToString(CultureInfo.InvariantCulture));
 
         NCalc.Expression expression = new NCalc.Expression(strCalc);
         object res = expression.Evaluate();
 
         double dbResult = 0.0;
-        double.TryParse(res.ToString(), out dbResult);
+        dbResult = double.Parse(res.ToString());
         return dbResult;
     }
 }
