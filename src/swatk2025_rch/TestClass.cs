@@ -115,13 +115,13 @@ internal class TestClass
                 #region READ_RCH
                 string[] currentRow = tfp_rch.ReadFields();
 
-                int intMyYear = int.TryParse(currentRow[3], out intMyYear) ? intMyYear : 0;
+                int intMyJulDate = int.TryParse(currentRow[3], out intMyJulDate) ? intMyJulDate : 0;
                 int intMyRCH = int.Parse(currentRow[1]);
 
                 if (intlongest_rch < intMyRCH)
                     intlongest_rch = intMyRCH;
 
-                if (intMyRCH == 1 && intMyYear == 1)
+                if (intMyRCH == 1 && intMyJulDate == 1)
                 {
                     intYearBeginLastUpdate++;
                     rowYearbegin = new DateTime(intYearBeginLastUpdate, 1, 1);
@@ -129,10 +129,10 @@ internal class TestClass
                     if (!Console.IsOutputRedirected) Console.CursorLeft = 0;
                 }
 
-                DateTime cellDate = rowYearbegin.AddDays(intMyYear - 1);
+                DateTime cellDate = rowYearbegin.AddDays(intMyJulDate - 1);
                 double fMyFlowOut = double.Parse(currentRow[6], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture);
 
-                cClassData oneData = new cClassData(intMyRCH, intYearBeginLastUpdate, intMyYear, cellDate.ToString("yyyy-MM-dd"), fMyFlowOut);
+                cClassData oneData = new cClassData(intMyRCH, intYearBeginLastUpdate, intMyJulDate, cellDate.ToString("yyyy-MM-dd"), fMyFlowOut);
                 listAllData.Add(oneData);
                 #endregion READ_RCH
             }
